@@ -8,8 +8,6 @@ using System.ServiceProcess;
 using System.Web.Script.Serialization;
 
 internal static partial class MellaLin {
-    private static string family;
-
     private static object IntelMemoryStatus(object lib) {
         var items = new List<object>();
         foreach (dynamic ctrl in IntelMemoryControls(lib, true)) {

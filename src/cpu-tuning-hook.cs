@@ -26,9 +26,54 @@ internal static partial class MellaLin {
     [DllImport("ucrtbase.dll", CallingConvention = CallingConvention.Cdecl)]
     private static extern int _dup2(int source, int target);
 
-    private const int MaxExtras = 16;
     private static string family;
     private static string sdkDir;
+    private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
+    private static string installStage;
+    private static string installLog;
+    // SDK ids of the real-time memory timing controls (IntelImc's BroadcastNames).
+    private static readonly uint[] IntelMemoryIds = { 192, 193, 195, 196, 197, 198, 199, 6002, 6003 };
+    // RealTimeMemoryMonitors read for memory-timings.
+    private static readonly string[] IntelTimingMonitors = { "tCL", "tRCD", "tRP", "tRAS", "CommandRate", "tREFI", "tRFC", "tRRD_L", "tRRD_S", "tFAW" };
+
+    // cpu-tuning-hook <operation> <family>, one JSON request line on stdin,
+    // one JSON answer line on stdout; or --install-child <family> <id>.
+    private static int Main(string[] args) {
+        if (args.Length == 3 && args[0] == "--install-child") {
+            family = args[1];
+            var result = SetupChecked();
+            using (var pipe = new NamedPipeClientStream(".", "ZalrorixCpuInstall." + args[2], PipeDirection.Out)) {
+                pipe.Connect(5000);
+                var bytes = new UTF8Encoding(false).GetBytes(Json.Serialize(result) + "\n");
+                pipe.Write(bytes, 0, bytes.Length);
+            }
+            return SetupExit(result);
+        }
+        object response;
+        try {
+            string operation = args[0];
+            family = args[1];
+            var request = Json.Deserialize<Dictionary<string, object>>(Console.ReadLine() ?? "{}");
+            IsolateProtocolOutput();
+            if (operation == "setup") response = SetupChecked();
+            else if (family == "AMD") response = Amd.Request(request, operation);
+            else {
+                XtuInstall.Resolve(family);
+                response = Intel(request, operation);
+            }
+        }
+        catch (XtuException e) { response = Error(e.Code, e.Message); }
+        catch (Exception e) { response = Error("CPU_TUNING_FAILED", e.Message); }
+        Console.WriteLine(Json.Serialize(response));
+        return 0;
+    }
+
+    // The request's changes: each with a string id and a value.
+    private static List<Dictionary<string, object>> Changes(Dictionary<string, object> request) {
+        object changes;
+        if (!request.TryGetValue("changes", out changes)) return new List<Dictionary<string, object>>();
+        return Json.ConvertToType<List<Dictionary<string, object>>>(changes);
+    }
 
     private static void IsolateProtocolOutput() {
         // Vendor SDKs write traces to native stdout. Keep a private copy of the

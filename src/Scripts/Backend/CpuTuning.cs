@@ -340,9 +340,6 @@ internal static partial class MellaLin {
 
         [DllImport("wintrust.dll", CharSet=CharSet.Unicode)]
         static extern int WinVerifyTrust(IntPtr hwnd, ref Guid action, ref WinTrustData data);
-        [DllImport("kernel32.dll", CharSet=CharSet.Unicode, SetLastError=true)]
-        static extern bool SetDllDirectory(string path);
-
         //  True when the file carries an Authenticode signature
         //  that chains to a trusted root and is unmodified.
         internal static bool SignatureValid(string path) {
