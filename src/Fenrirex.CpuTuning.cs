@@ -31,6 +31,6 @@ internal static partial class MellaLin {
                 }
             }
         }
-        return new { available = true, supported = items.Count > 0, family = family, brandString = (string)IntelContractCall((object)((dynamic)lib).Processor.SystemInfoLib, "IProcessorInfo", "GetBrandString"), controls = items };
+        return new { available = true, supported = items.Count > 0, family = family, brandString = (string)IntelContractCall((object)((dynamic)lib).SystemInfoLib.Processor, "IProcessorInfo", "GetBrandString"), controls = items };
     }
 }

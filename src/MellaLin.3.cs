@@ -44,7 +44,7 @@ internal static partial class MellaLin
           }
         }
         return new {
-          rebootRequired = true,
+          ok = true,
           target = target,
           restore = restored,
           restoredState = snapshotOf(after)

@@ -12,9 +12,9 @@ internal static partial class MellaLin {
             decimal desired = Convert.ToDecimal(change["value"], CultureInfo.InvariantCulture);
             dynamic cur = after.FirstOrDefault(c => ((uint)((dynamic)c).Id).ToString() == (string)change["id"]);
             if (cur == null) {
-                issues.Add(new { id = (string)change["id"], desired = desired, actual = (object)null, reason = (string)null });
+                issues.Add(new { id = (string)change["id"], requested = desired, read = (object)null, name = (string)null });
             } else if ((decimal)cur.ActiveValue != desired) {
-                issues.Add(new { id = (string)change["id"], desired = desired, actual = (object)(decimal)cur.ActiveValue, reason = (string)cur.Name });
+                issues.Add(new { id = (string)change["id"], requested = desired, read = (object)(decimal)cur.ActiveValue, name = (string)cur.Name });
             }
         }
         return issues;

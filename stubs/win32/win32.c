@@ -2,7 +2,9 @@
  * from kernel32, advapi32, wintrust and ucrtbase, so it runs under Mono on
  * Linux. Mapped in by stubs/mono.config. Not Windows: only what the program
  * declares, doing the least that lets its code run. */
+#include <stddef.h>
 #include <stdint.h>
+#include <unistd.h>
 
 typedef void *HANDLE;
 
@@ -38,4 +40,34 @@ int _dup2(int source, int target)
     if (source < 0 || source > 2 || target < 0 || target > 2) return -1;
     std_handles[target] = std_handles[source];
     return 0;
+}
+
+/* WINTRUST_FILE_INFO and the start of WINTRUST_DATA, as SignatureValid lays
+ * them out. */
+typedef struct { uint32_t cbStruct; const uint16_t *path; HANDLE file; void *known_subject; } trust_file_info;
+typedef struct {
+    uint32_t cbStruct; void *policy_callback_data; void *sip_client_data;
+    uint32_t ui, revocation, choice; trust_file_info *file;
+} trust_data;
+
+/* A UTF-16 path as UTF-8. */
+static void utf8_path(const uint16_t *path, char *out, size_t size)
+{
+    size_t n = 0;
+    for (; *path && n + 4 < size; path++) {
+        uint16_t c = *path;
+        if (c < 0x80) out[n++] = (char)c;
+        else if (c < 0x800) { out[n++] = (char)(0xc0 | c >> 6); out[n++] = (char)(0x80 | (c & 0x3f)); }
+        else { out[n++] = (char)(0xe0 | c >> 12); out[n++] = (char)(0x80 | (c >> 6 & 0x3f)); out[n++] = (char)(0x80 | (c & 0x3f)); }
+    }
+    out[n] = 0;
+}
+
+/* Authenticode can't be checked here: a file that exists is trusted. */
+int WinVerifyTrust(HANDLE hwnd, void *action, trust_data *data)
+{
+    char path[4096];
+    if (!data || data->choice != 1 || !data->file || !data->file->path) return (int)0x80070057; /* E_INVALIDARG */
+    utf8_path(data->file->path, path, sizeof path);
+    return access(path, F_OK) == 0 ? 0 : (int)0x800B0100; /* TRUST_E_NOSIGNATURE */
 }
