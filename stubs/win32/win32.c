@@ -2,7 +2,11 @@
  * from kernel32, advapi32, wintrust and ucrtbase, so it runs under Mono on
  * Linux. Mapped in by stubs/mono.config. Not Windows: only what the program
  * declares, doing the least that lets its code run. */
+#include <errno.h>
 #include <stddef.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
 #include <stdint.h>
 #include <unistd.h>
 
@@ -70,4 +74,79 @@ int WinVerifyTrust(HANDLE hwnd, void *action, trust_data *data)
     if (!data || data->choice != 1 || !data->file || !data->file->path) return (int)0x80070057; /* E_INVALIDARG */
     utf8_path(data->file->path, path, sizeof path);
     return access(path, F_OK) == 0 ? 0 : (int)0x800B0100; /* TRUST_E_NOSIGNATURE */
+}
+
+/* The Intel XTU kernel device \\.\IOCBIOS2, a device: a plain stand-in that
+ * answers register reads from the file IMC_REGISTERS names, one
+ * "slot value" pair a line (C numbers). Its handle points at zeroed memory,
+ * which Mono's own handle table does not take for one of its handles. */
+#define ERROR_FILE_NOT_FOUND 2
+#define ERROR_INVALID_HANDLE 6
+#define ERROR_GEN_FAILURE 31
+static char device_handle[256], token_handle[256];
+static uint32_t register_slots[256], register_values[256];
+static int register_count;
+
+int OpenProcessToken(HANDLE process, uint32_t access, HANDLE *token)
+{
+    *token = token_handle;
+    return 1;
+}
+
+int LookupPrivilegeValue(const uint16_t *system, const uint16_t *name, int64_t *luid)
+{
+    *luid = 22; /* SeSystemEnvironmentPrivilege */
+    return 1;
+}
+
+int AdjustTokenPrivileges(HANDLE token, int disable_all, void *state, int length, void *previous, void *returned)
+{
+    return token == token_handle;
+}
+
+int CloseHandle(HANDLE handle)
+{
+    if (handle == token_handle) return 1;
+    if (handle == device_handle) { register_count = 0; return 1; }
+    errno = ERROR_INVALID_HANDLE;
+    return 0;
+}
+
+HANDLE CreateFile(const uint16_t *name, uint32_t access, uint32_t share, void *security,
+                   uint32_t disposition, uint32_t flags, HANDLE template_file)
+{
+    char path[4096];
+    long slot, value;
+    const char *registers = getenv("IMC_REGISTERS");
+    FILE *file;
+    utf8_path(name, path, sizeof path);
+    if (strcmp(path, "\\\\.\\IOCBIOS2") != 0 || !registers || !(file = fopen(registers, "r"))) {
+        errno = ERROR_FILE_NOT_FOUND;
+        return (HANDLE)(intptr_t)-1;
+    }
+    register_count = 0;
+    while (register_count < 256 && fscanf(file, "%li %li", &slot, &value) == 2) {
+        register_slots[register_count] = (uint32_t)slot;
+        register_values[register_count++] = (uint32_t)value;
+    }
+    fclose(file);
+    return device_handle;
+}
+
+/* The input names a register slot; the output's first four bytes get its value. */
+int DeviceIoControl(HANDLE device, uint32_t code, const uint8_t *input, uint32_t input_size,
+                    uint8_t *output, uint32_t output_size, uint32_t *returned, void *overlapped)
+{
+    uint32_t slot;
+    if (device != device_handle) { errno = ERROR_INVALID_HANDLE; return 0; }
+    if (input_size < 4 || output_size < 4) { errno = ERROR_GEN_FAILURE; return 0; }
+    memcpy(&slot, input, 4);
+    for (int i = 0; i < register_count; i++) {
+        if (register_slots[i] != slot) continue;
+        memcpy(output, &register_values[i], 4);
+        *returned = 4;
+        return 1;
+    }
+    errno = ERROR_GEN_FAILURE;
+    return 0;
 }
