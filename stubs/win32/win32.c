@@ -2,6 +2,7 @@
  * from kernel32, advapi32, wintrust and ucrtbase, so it runs under Mono on
  * Linux. Mapped in by stubs/mono.config. Not Windows: only what the program
  * declares, doing the least that lets its code run. */
+#include <dlfcn.h>
 #include <errno.h>
 #include <stddef.h>
 #include <stdio.h>
@@ -149,4 +150,26 @@ int DeviceIoControl(HANDLE device, uint32_t code, const uint8_t *input, uint32_t
     }
     errno = ERROR_GEN_FAILURE;
     return 0;
+}
+
+/* Ryzen Master's libraries, loaded from its folder. */
+#define ERROR_MOD_NOT_FOUND 126
+#define ERROR_PROC_NOT_FOUND 127
+
+int SetDllDirectory(const uint16_t *path) { return 1; }
+
+HANDLE LoadLibraryExW(const uint16_t *path, HANDLE file, uint32_t flags)
+{
+    char name[4096];
+    HANDLE module;
+    utf8_path(path, name, sizeof name);
+    if (!(module = dlopen(name, RTLD_NOW))) errno = ERROR_MOD_NOT_FOUND;
+    return module;
+}
+
+void *GetProcAddress(HANDLE module, const char *name)
+{
+    void *entry = dlsym(module, name);
+    if (!entry) errno = ERROR_PROC_NOT_FOUND;
+    return entry;
 }

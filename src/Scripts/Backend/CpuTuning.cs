@@ -121,7 +121,7 @@ internal static partial class MellaLin {
             }
         }
         static object Initialized(IntPtr platform, Dictionary<string, object> request, string operation) {
-            var outputs = Method<PointerFn>(platform, MaxExtras)(platform);
+            var outputs = Method<PointerFn>(platform, Slots.PlatformDeviceManager)(platform);
             var cpu = Method<GetDeviceFn>(outputs, Slots.ManagerGetDeviceByType)(outputs, 0, 0);
             if (cpu == IntPtr.Zero) {
                 throw new RmException("CPU_AMD_RM_NO_CPU", "AMD Ryzen Master reports no supported processor on this PC.");
