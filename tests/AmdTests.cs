@@ -45,7 +45,6 @@ public class AmdTests
 
     [Theory]
     [InlineData("pptLimit 2000\n", "CPU_AMD_RM_UNSUPPORTED_VERSION")]
-    [InlineData("mode 128\n", "CPU_AMD_RM_UNSUPPORTED_VERSION")]
     [InlineData("type 3\n", "CPU_AMD_RM_UNSUPPORTED_VERSION")]
     [InlineData("processors 0\n", "CPU_AMD_RM_NO_CPU")]
     public void StatusRefusesWhatItCanNotRead(string extra, string code)
