@@ -19,14 +19,17 @@ static struct {
     double type, processors;
 } state;
 
-static const struct { const char *key; double *value; } keys[] = {
-    { "mode", &state.mode }, { "cores", &state.cores }, { "parked", &state.parked },
-    { "temperature", &state.temperature }, { "peakCoreVoltage", &state.peak_core_voltage },
-    { "avgCoreVoltage", &state.avg_core_voltage }, { "socVoltage", &state.soc_voltage },
-    { "peakSpeed", &state.peak_speed }, { "pptLimit", &state.ppt_limit }, { "pptValue", &state.ppt_value },
-    { "tdcLimit", &state.tdc_limit }, { "tdcValue", &state.tdc_value }, { "edcLimit", &state.edc_limit },
-    { "edcValue", &state.edc_value }, { "corePower", &state.core_power }, { "socPower", &state.soc_power },
-    { "type", &state.type }, { "processors", &state.processors },
+/* Each key of the file, and where the parameter block holds it: 'u' a 32-bit
+ * unsigned, 'd' a double, 'f' a float; 0 where it is not in the block. */
+static const struct { const char *key; double *value; int offset; char kind; } keys[] = {
+    { "mode", &state.mode, 0x00, 'u' }, { "cores", &state.cores }, { "parked", &state.parked },
+    { "temperature", &state.temperature, 0x48, 'd' }, { "peakCoreVoltage", &state.peak_core_voltage, 0x30, 'd' },
+    { "avgCoreVoltage", &state.avg_core_voltage, 0x50, 'd' }, { "socVoltage", &state.soc_voltage, 0x40, 'd' },
+    { "peakSpeed", &state.peak_speed, 0x60, 'd' }, { "pptLimit", &state.ppt_limit, 0x68, 'f' },
+    { "pptValue", &state.ppt_value, 0x6C, 'f' }, { "tdcLimit", &state.tdc_limit, 0x70, 'f' },
+    { "tdcValue", &state.tdc_value, 0x74, 'f' }, { "edcLimit", &state.edc_limit, 0x7C, 'f' },
+    { "edcValue", &state.edc_value, 0x80, 'f' }, { "corePower", &state.core_power, 0xA4, 'f' },
+    { "socPower", &state.soc_power, 0xA8, 'f' }, { "type", &state.type }, { "processors", &state.processors },
 };
 
 static bool read_state(void)
@@ -61,26 +64,16 @@ static int device_type(object *self) { return (int)state.type; }
 static int cpu_core_count(object *self, uint32_t *value) { *value = (uint32_t)state.cores; return 0; }
 static int cpu_core_park(object *self, uint32_t *value) { *value = (uint32_t)state.parked; return 0; }
 
-static void put_double(uint8_t *block, int offset, double value) { memcpy(block + offset, &value, 8); }
-static void put_float(uint8_t *block, int offset, double value) { float f = (float)value; memcpy(block + offset, &f, 4); }
-
 static int cpu_parameters(object *self, uint8_t *block)
 {
-    uint32_t mode = (uint32_t)state.mode;
-    memcpy(block, &mode, 4);
-    put_double(block, 0x30, state.peak_core_voltage);
-    put_double(block, 0x40, state.soc_voltage);
-    put_double(block, 0x48, state.temperature);
-    put_double(block, 0x50, state.avg_core_voltage);
-    put_double(block, 0x60, state.peak_speed);
-    put_float(block, 0x68, state.ppt_limit);
-    put_float(block, 0x6C, state.ppt_value);
-    put_float(block, 0x70, state.tdc_limit);
-    put_float(block, 0x74, state.tdc_value);
-    put_float(block, 0x7C, state.edc_limit);
-    put_float(block, 0x80, state.edc_value);
-    put_float(block, 0xA4, state.core_power);
-    put_float(block, 0xA8, state.soc_power);
+    for (size_t i = 0; i < sizeof keys / sizeof keys[0]; i++) {
+        double d = *keys[i].value;
+        float f = (float)d;
+        uint32_t u = (uint32_t)d;
+        if (keys[i].kind == 'd') memcpy(block + keys[i].offset, &d, 8);
+        else if (keys[i].kind == 'f') memcpy(block + keys[i].offset, &f, 4);
+        else if (keys[i].kind == 'u') memcpy(block + keys[i].offset, &u, 4);
+    }
     return 0;
 }
 

@@ -96,7 +96,10 @@ int OpenProcessToken(HANDLE process, uint32_t access, HANDLE *token)
 
 int LookupPrivilegeValue(const uint16_t *system, const uint16_t *name, int64_t *luid)
 {
-    *luid = 22; /* SeSystemEnvironmentPrivilege */
+    char text[64];
+    utf8_path(name, text, sizeof text);
+    if (strcmp(text, "SeSystemEnvironmentPrivilege") != 0) { errno = 1313; return 0; } /* ERROR_NO_SUCH_PRIVILEGE */
+    *luid = 22;
     return 1;
 }
 
@@ -156,14 +159,24 @@ int DeviceIoControl(HANDLE device, uint32_t code, const uint8_t *input, uint32_t
 #define ERROR_MOD_NOT_FOUND 126
 #define ERROR_PROC_NOT_FOUND 127
 
-int SetDllDirectory(const uint16_t *path) { return 1; }
+/* The folder SetDllDirectory names is searched for a library named without one. */
+static char dll_directory[4096];
+
+int SetDllDirectory(const uint16_t *path)
+{
+    dll_directory[0] = 0;
+    if (path) utf8_path(path, dll_directory, sizeof dll_directory);
+    return 1;
+}
 
 HANDLE LoadLibraryExW(const uint16_t *path, HANDLE file, uint32_t flags)
 {
-    char name[4096];
+    char name[4096], full[8200];
     HANDLE module;
     utf8_path(path, name, sizeof name);
-    if (!(module = dlopen(name, RTLD_NOW))) errno = ERROR_MOD_NOT_FOUND;
+    int bare = !strchr(name, '/') && dll_directory[0];
+    snprintf(full, sizeof full, "%s%s%s", bare ? dll_directory : "", bare ? "/" : "", name);
+    if (!(module = dlopen(full, RTLD_NOW))) errno = ERROR_MOD_NOT_FOUND;
     return module;
 }
 

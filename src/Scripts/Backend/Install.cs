@@ -20,10 +20,9 @@ internal static partial class MellaLin {
         [DllImport("kernel32.dll", CharSet = CharSet.Ansi, SetLastError = true)]
         static extern IntPtr GetProcAddress(IntPtr module, string name);
 
-        //  The Ryzen Master folder under Program Files (or its AMD
-        //  folder) whose Platform.dll carries AMD's signature.
+        //  The first Ryzen Master folder under Program Files (or its
+        //  AMD folder) whose Platform.dll carries AMD's signature.
         internal static void Resolve() {
-            string found = null, version = null;
             foreach (var base0 in new[] { Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86 }) {
                 var program = Environment.GetFolderPath(base0);
                 if (string.IsNullOrEmpty(program)) continue;
@@ -36,36 +35,34 @@ internal static partial class MellaLin {
                             if (!AmdSigner.IsMatch(X509Certificate.CreateFromSignedFile(platform).Subject)) continue;
                         } catch { continue; }
                         var name = Path.GetFileName(dir).Substring("AMD Ryzen Master".Length).Trim();
-                        var candidate = name.Length > 0 ? name : FileVersionInfo.GetVersionInfo(platform).FileVersion;
-                        if (found == null || Compare(Parts(candidate), Parts(version)) > 0) { found = dir; version = candidate; }
+                        var version = name.Length > 0 ? name : FileVersionInfo.GetVersionInfo(platform).FileVersion;
+                        if (Older(version)) {
+                            throw new RmException("CPU_AMD_RM_UNSUPPORTED_VERSION",
+                                "AMD Ryzen Master " + version + " is too old. Install Ryzen Master " + string.Join(".", MinVersion) + " or newer from AMD.");
+                        }
+                        Folder = dir;
+                        Version = version;
+                        return;
                     }
                 }
             }
-            if (found == null) throw new RmException("CPU_AMD_RM_NOT_INSTALLED", "AMD Ryzen Master is not installed.");
-            if (Compare(Parts(version), MinVersion) < 0) {
-                throw new RmException("CPU_AMD_RM_UNSUPPORTED_VERSION",
-                    "AMD Ryzen Master " + version + " is too old. Install Ryzen Master " + string.Join(".", MinVersion) + " or newer from AMD.");
-            }
-            Folder = found;
-            Version = version;
+            throw new RmException("CPU_AMD_RM_NOT_INSTALLED", "AMD Ryzen Master is not installed.");
         }
 
-        static int[] Parts(string version) {
+        //  True when a dotted version is below MinVersion.
+        static bool Older(string version) {
             int part;
-            return (version ?? "").Split('.').Select(x => int.TryParse(x, out part) ? part : 0).ToArray();
-        }
-
-        static int Compare(int[] a, int[] b) {
-            for (int i = 0; i < Math.Max(a.Length, b.Length); i++) {
-                int x = i < a.Length ? a[i] : 0, y = i < b.Length ? b[i] : 0;
-                if (x != y) return x.CompareTo(y);
+            var parts = (version ?? "").Split('.').Select(x => int.TryParse(x, out part) ? part : 0).ToArray();
+            for (int i = 0; i < MinVersion.Length; i++) {
+                int have = i < parts.Length ? parts[i] : 0;
+                if (have != MinVersion[i]) return have < MinVersion[i];
             }
-            return 0;
+            return false;
         }
 
         //  The method at a byte offset of the instance's interface table.
         static T Method<T>(IntPtr instance, int slot) {
-            return (T)(object)Marshal.GetDelegateForFunctionPointer(Marshal.ReadIntPtr(Marshal.ReadIntPtr(instance), slot), typeof(T));
+            return Marshal.GetDelegateForFunctionPointer<T>(Marshal.ReadIntPtr(Marshal.ReadIntPtr(instance), slot));
         }
 
         static object Session(Func<bool> init, Func<bool> uninit, Func<object> body) {
