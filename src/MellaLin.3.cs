@@ -95,7 +95,7 @@ internal static partial class MellaLin
     catch
     {
     }
-    return new { applied = false, code = failCode, message = IntelTuneMessage(subject, reboot, repairChanged, actionCode, message), rollbackVerified = verified, target = target, restoredState = restoredState, details = new { actionCode = actionCode, hardwareChanged = changed, needsReboot = reboot, failure = failure, unconfirmed = unconfirmed } };
+    return new { ok = false, applied = false, code = failCode, message = IntelTuneMessage(subject, reboot, repairChanged, actionCode, message), rollbackVerified = verified, target = target, restoredState = restoredState, details = new { actionCode = actionCode, hardwareChanged = changed, needsReboot = reboot, failure = failure, unconfirmed = unconfirmed } };
   }
   private static object IntelProposal(System.Type proposalType, uint id, decimal value)
   {

@@ -231,7 +231,7 @@ internal static partial class MellaLin {
     private static bool AllowedIntel(uint id) {
         return new uint[] { 29, 30, 31, 32, 42, 43, 96, 97, 107, 108, 47, 48, 76, 102, 115 }.Contains(id)
             || (id >= 116 && id <= 138) || (id >= 140 && id <= 162) || (id >= 164 && id <= 186) || (id >= 218 && id <= 230)
-            || (id >= 1500 && id < 2000) || (id >= 2500 && id < 3000) || (id >= 3500 && id < 4000) || (id >= 4500 && id < 4999);
+            || (id >= 1500 && id < 2000) || (id >= 2500 && id < 3000) || (id >= 3500 && id < 4000) || (id >= 4500 && id < 5000);
     }
 
     private static void AuthorizeWrite(object before) {

@@ -38,6 +38,7 @@ public class IntelTests
         Assert.Equal(true, lines[0]["ok"]);
         Assert.Equal(true, lines[1]["ok"]);
         Assert.Equal(55, Knob(Hook.Answer("status", "IntelCore", env), "29")["activeValue"]);
+        Assert.Equal(false, Hook.Answer("apply", "IntelCore", env, Apply("29", 55))["changed"]);
     }
 
     [Fact]
@@ -73,6 +74,7 @@ public class IntelTests
         var env = Hook.Xtu();
         var request = Hook.Json.Serialize(new { changes = new[] { new { id = "47", value = 100 }, new { id = "48", value = 150 } } });
         var answer = Hook.Run("apply", "IntelCore", env, request, "ALLOW")[1];
+        Assert.Equal(false, answer["ok"]);
         Assert.Equal(false, answer["applied"]);
         Assert.Equal(true, answer["rollbackVerified"]);
         Assert.Contains("Turbo Boost Power Max can't stay at 150 W while Turbo Boost Short Power Max is set to 100 W", (string)answer["message"]);
@@ -121,6 +123,12 @@ public class IntelTests
 // The rules the Intel jobs rest on.
 public class IntelRuleTests
 {
+    [Fact]
+    public void AllowedIntelTakesTheWholeLastRange()
+    {
+        Assert.True((bool)Hook.Call("AllowedIntel", 4999u));
+    }
+
     [Fact]
     public void DescribeValuesTakesTheLongestEvenRunAndKeepsTheRestAsPresets()
     {

@@ -48,7 +48,7 @@ internal static partial class MellaLin
             applied.Add(new { id = id.ToString(), was = (decimal)control.ActiveValue });
             if ((decimal)control.ActiveValue != desired) proposals.Add(IntelProposal(proposalType, id, desired));
         }
-        if (proposals.Count == 0) return new { ok = true, changed = true, applied = applied, cpuTuning = IntelSnapshot(lib, controls) };
+        if (proposals.Count == 0) return new { ok = true, changed = false, applied = applied, cpuTuning = IntelSnapshot(lib, controls) };
         Dictionary<uint, decimal> previous = new Dictionary<uint, decimal>();
         foreach (dynamic control in controls)
             previous[(uint)control.Id] = (decimal)control.ActiveValue;
