@@ -7,7 +7,7 @@ using System.Linq;
 using System.ServiceProcess;
 using System.Web.Script.Serialization;
 
-internal static partial class MellaLin {
+internal static partial class CpuTuningHook {
     private static object IntelMemoryStatus(object lib) {
         var items = new List<object>();
         foreach (dynamic ctrl in IntelMemoryControls(lib, true)) {

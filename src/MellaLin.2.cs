@@ -7,7 +7,7 @@ using System.Reflection;
 using System.ServiceProcess;
 using System.Web.Script.Serialization;
 
-internal static partial class MellaLin {
+internal static partial class CpuTuningHook {
     private static object IntelMemoryWrite(object lib, Dictionary<string, object> request, string operation) {
         var timings = ((IEnumerable<dynamic>)IntelMemoryControls(lib, true)).Where(c => c.Enabled && !c.ReadOnly && !c.RequiresReboot && c.SupportedValues != null && ((ICollection)c.SupportedValues).Count > 0).ToList();
         if (timings.Count == 0) return Error("MEMORY_TUNING_UNAVAILABLE", "The Intel service publishes no writable real-time memory controls on this PC.");

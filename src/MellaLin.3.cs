@@ -6,7 +6,7 @@ using Microsoft.Win32;
 using System.Security.Cryptography;
 using System.ServiceProcess;
 
-internal static partial class MellaLin
+internal static partial class CpuTuningHook
 {
   private static object IntelCommit(object lib, System.Collections.IList list, System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>> changes, System.Collections.Generic.List<object> before, System.Collections.Generic.Dictionary<uint, decimal> prior, System.Func<System.Collections.Generic.List<object>> read, System.Func<System.Collections.Generic.List<object>, object> snapshotOf, System.Func<uint, decimal, object> replacedEntry, System.Type proposalType, string failCode, string subject)
   {

@@ -5,7 +5,7 @@ using System.Linq;
 using System.ServiceProcess;
 using System.Web.Script.Serialization;
 
-internal static partial class MellaLin {
+internal static partial class CpuTuningHook {
     private static List<Object> IntelUnconfirmed(List<Dictionary<String, Object>> changes, List<Object> after) {
         var issues = new List<Object>();
         foreach (var change in changes) {

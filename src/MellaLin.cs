@@ -8,7 +8,7 @@ using System.Security.Principal;
 using System.Web.Script.Serialization;
 using System.Globalization;
 
-static partial class MellaLin
+static partial class CpuTuningHook
 {
     // ---- Intel: every tuning control of the present CPU -------------------
     // Every control the tuning library offers, read through its

@@ -17,9 +17,9 @@ public class AmdTests
         var state = Path.GetTempFileName();
         File.WriteAllText(state, Values + extra);
         Environment.SetEnvironmentVariable("RM_STATE", state);
-        MellaLin.Amd.Folder = Path.Combine(Hook.Root, "stubs", "ryzenmaster", "bin");
-        MellaLin.Amd.Version = "2.14.0.3205";
-        return MellaLin.Amd.Request(new Dictionary<string, object>(), operation);
+        CpuTuningHook.Amd.Folder = Path.Combine(Hook.Root, "stubs", "ryzenmaster", "bin");
+        CpuTuningHook.Amd.Version = "2.14.0.3205";
+        return CpuTuningHook.Amd.Request(new Dictionary<string, object>(), operation);
     }
 
     [Fact]

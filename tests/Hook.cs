@@ -60,10 +60,10 @@ static class Hook
         return Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(env["XTU_STATE"]));
     }
 
-    // A private member of MellaLin, called.
+    // A private member of CpuTuningHook, called.
     internal static object Call(string method, params object[] args)
     {
-        return typeof(MellaLin).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
+        return typeof(CpuTuningHook).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
     }
 
     internal static Dictionary<string, object> Answer(string operation, string family, Dictionary<string, string> env = null, string request = "{}")

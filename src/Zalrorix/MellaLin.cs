@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-static partial class MellaLin {
+static partial class CpuTuningHook {
     const int MaxExtras = 16;
 
     // Says why one setting can't be changed, in the processor's own words.

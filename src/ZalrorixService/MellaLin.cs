@@ -7,7 +7,7 @@ using System.Reflection;
 using System.ServiceProcess;
 using System.Web.Script.Serialization;
 
-internal static partial class MellaLin
+internal static partial class CpuTuningHook
 {
     private static object IntelWithLibrary(object lib, Dictionary<string, object> request, string operation)
     {

@@ -5,7 +5,7 @@ using System.Globalization;
 using System.Linq;
 using System.ServiceProcess;
 
-internal static partial class MellaLin
+internal static partial class CpuTuningHook
 {
     private static object IntelSnapshot(dynamic lib, List<object> controls)
     {

@@ -5,7 +5,7 @@ using System.Linq;
 using System.ServiceProcess;
 using System.Web.Script.Serialization;
 
-internal static partial class MellaLin
+internal static partial class CpuTuningHook
 {
     private static string IntelUnconfirmedText(List<dynamic> unconfirmed, List<dynamic> controls, List<Dictionary<string, object>> changes)
     {

@@ -9,7 +9,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
 
-internal static partial class MellaLin {
+internal static partial class CpuTuningHook {
     internal static partial class Amd {
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         delegate IntPtr GetPlatformFn();

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 
-internal static partial class MellaLin {
+internal static partial class CpuTuningHook {
     //  Reached by both Amd and XtuInstall.
     [DllImport("kernel32.dll", CharSet=CharSet.Unicode, SetLastError=true)]
     static extern bool SetDllDirectory(string path);

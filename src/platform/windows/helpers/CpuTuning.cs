@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 
-internal static partial class MellaLin {
+internal static partial class CpuTuningHook {
     static object Intel(Dictionary<string, object> request, string operation) {
         object lib = IntelLibrary();
         try { return IntelWithLibrary(lib, request, operation); } finally { try { IntelContractCall((object)((dynamic)lib).MonitoringLib, "IMonitoringLibrary", "Stop"); } catch { } }
