@@ -8,12 +8,12 @@ using System.ServiceProcess;
 
 internal static partial class CpuTuningHook
 {
-  private static object IntelCommit(object lib, System.Collections.IList list, System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>> changes, System.Collections.Generic.List<object> before, System.Collections.Generic.Dictionary<uint, decimal> prior, System.Func<System.Collections.Generic.List<object>> read, System.Func<System.Collections.Generic.List<object>, object> snapshotOf, System.Func<uint, decimal, object> replacedEntry, System.Type proposalType, string failCode, string subject)
+  private static object IntelCommit(object lib, System.Collections.IList proposals, System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>> changes, System.Collections.Generic.List<object> before, System.Collections.Generic.Dictionary<uint, decimal> prior, System.Func<System.Collections.Generic.List<object>> read, System.Func<System.Collections.Generic.List<object>, object> snapshotOf, System.Func<uint, decimal, object> replacedEntry, System.Type proposalType, string failCode, string subject)
   {
     bool reboot = false;
     AuthorizeWrite(before);
     string actionCode = null, failure = null;
-    bool changed = IntelTune(lib, list, out reboot, out actionCode, out failure);
+    bool changed = IntelTune(lib, proposals, out reboot, out actionCode, out failure);
     System.Collections.Generic.List<object> after = null;
     try
     {
@@ -36,11 +36,11 @@ internal static partial class CpuTuningHook
         System.Collections.Generic.List<object> restored = new System.Collections.Generic.List<object>();
         foreach(dynamic now in after)
         {
-          uint target_id = (uint)now.Id;
-          if(!confirmedIds.Contains(target_id.ToString()) && prior.TryGetValue(target_id, out decimal was) && was != (decimal)now.ActiveValue)
+          uint id = (uint)now.Id;
+          if(!confirmedIds.Contains(id.ToString()) && prior.TryGetValue(id, out decimal was) && was != (decimal)now.ActiveValue)
           {
-            restored.Add(new { id = target_id.ToString(), was = was, current = (decimal)now.ActiveValue });
-            target.Add(replacedEntry(target_id, was));
+            restored.Add(new { id = id.ToString(), was = was, current = (decimal)now.ActiveValue });
+            target.Add(replacedEntry(id, was));
           }
         }
         return new {
@@ -57,16 +57,16 @@ internal static partial class CpuTuningHook
     try
     {
       System.Collections.Generic.List<object> baseline = after ?? read();
-      System.Collections.IList repair = (System.Collections.IList)Activator.CreateInstance(list.GetType());
+      System.Collections.IList repair = (System.Collections.IList)Activator.CreateInstance(proposals.GetType());
       foreach(dynamic current in baseline)
       {
-        uint target_id = (uint)current.Id;
-        if(prior.TryGetValue(target_id, out decimal was) && was != (decimal)current.ActiveValue)
+        uint id = (uint)current.Id;
+        if(prior.TryGetValue(id, out decimal was) && was != (decimal)current.ActiveValue)
         {
-          repair.Add(IntelProposal(proposalType, target_id, was));
-          if(!confirmedIds.Contains(target_id.ToString()))
+          repair.Add(IntelProposal(proposalType, id, was));
+          if(!confirmedIds.Contains(id.ToString()))
           {
-            target.Add(replacedEntry(target_id, was));
+            target.Add(replacedEntry(id, was));
           }
         }
       }

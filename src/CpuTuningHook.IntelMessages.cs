@@ -29,16 +29,16 @@ internal static partial class CpuTuningHook
                     }
                 }
 
-                Dictionary<string, object> tick = changes.FirstOrDefault(x => (string)x["id"] == "47");
-                if ((string)item.id == "48" && tick != null && label != null)
+                Dictionary<string, object> shortTerm = changes.FirstOrDefault(x => (string)x["id"] == "47");
+                if ((string)item.id == "48" && shortTerm != null && label != null)
                 {
-                    decimal tickWatts = Convert.ToDecimal(tick["value"], CultureInfo.InvariantCulture);
-                    if (tickWatts < (decimal)item.requested)
+                    decimal shortTermWatts = Convert.ToDecimal(shortTerm["value"], CultureInfo.InvariantCulture);
+                    if (shortTermWatts < (decimal)item.requested)
                     {
                         parts.Add(
                             (string)item.name + " can't stay at " + IntelAmount((decimal)item.requested, units) +
                             " while " + label + " is set to " +
-                            IntelAmount(Convert.ToDecimal(tick["value"], CultureInfo.InvariantCulture), units) +
+                            IntelAmount(shortTermWatts, units) +
                             ": the processor keeps the long-term limit at or below the short-term limit"
                         );
                         continue;

@@ -23,8 +23,8 @@ internal static partial class CpuTuningHook {
         //  The first Ryzen Master folder under Program Files (or its
         //  AMD folder) whose Platform.dll carries AMD's signature.
         internal static void Resolve() {
-            foreach (var base0 in new[] { Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86 }) {
-                var program = Environment.GetFolderPath(base0);
+            foreach (var specialFolder in new[] { Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86 }) {
+                var program = Environment.GetFolderPath(specialFolder);
                 if (string.IsNullOrEmpty(program)) continue;
                 foreach (var root in new[] { program, Path.Combine(program, "AMD") }) {
                     if (!Directory.Exists(root)) continue;

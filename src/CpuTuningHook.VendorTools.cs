@@ -121,8 +121,8 @@ internal static partial class CpuTuningHook {
             }
         }
         static object Initialized(IntPtr platform, Dictionary<string, object> request, string operation) {
-            var outputs = Method<PointerFn>(platform, Slots.PlatformDeviceManager)(platform);
-            var cpu = Method<GetDeviceFn>(outputs, Slots.ManagerGetDeviceByType)(outputs, 0, 0);
+            var manager = Method<PointerFn>(platform, Slots.PlatformDeviceManager)(platform);
+            var cpu = Method<GetDeviceFn>(manager, Slots.ManagerGetDeviceByType)(manager, 0, 0);
             if (cpu == IntPtr.Zero) {
                 throw new RmException("CPU_AMD_RM_NO_CPU", "AMD Ryzen Master reports no supported processor on this PC.");
             }
@@ -366,11 +366,11 @@ internal static partial class CpuTuningHook {
 
         static IEnumerable<string> Candidates() {
             var roots = new List<string>();
-            foreach (var base0 in new[] {
+            foreach (var specialFolder in new[] {
                 Environment.SpecialFolder.ProgramFiles,
                 Environment.SpecialFolder.ProgramFilesX86
             }) {
-                var program = Environment.GetFolderPath(base0);
+                var program = Environment.GetFolderPath(specialFolder);
                 if (string.IsNullOrEmpty(program)) continue;
                 //  One identified package directory.
                 var vendor = Path.Combine(program, "Intel", "Intel(R) Extreme Tuning Utility");

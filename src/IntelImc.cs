@@ -209,10 +209,10 @@ internal static class IntelImc
             var controls = BroadcastControls(lib);
             // Secondary timings are added only to channels whose primary timings match the broadcast controls.
             bool verified = false;
-            if (new[] {192u,193u,195u,196u,198u,199u,197u,6002u,6003u}.All(controls.ContainsKey)) foreach (var brick in channels)
-                if (brick["tREFI"] == controls[192] && brick["tRFC"] == controls[193] && brick["tRP"] == controls[195] &&
-                    brick["tRAS"] == controls[196] && brick["tCL"] == controls[6002] && brick["tRCD"] == controls[6003])
-                { brick["tRRD_L"] = controls[198]; brick["tRRD_S"] = controls[199]; brick["tFAW"] = controls[197]; verified = true; }
+            if (new[] {192u,193u,195u,196u,198u,199u,197u,6002u,6003u}.All(controls.ContainsKey)) foreach (var timings in channels)
+                if (timings["tREFI"] == controls[192] && timings["tRFC"] == controls[193] && timings["tRP"] == controls[195] &&
+                    timings["tRAS"] == controls[196] && timings["tCL"] == controls[6002] && timings["tRCD"] == controls[6003])
+                { timings["tRRD_L"] = controls[198]; timings["tRRD_S"] = controls[199]; timings["tFAW"] = controls[197]; verified = true; }
             var bricks = new List<object>(); for (int i = 0; i < channels.Count; i++) bricks.Add(
                 new { channelIndex = channelIndexes[i], timings = channels[i] });
             return new { ok=true, dataSource="Intel IMC", cpuVendor=provider, dramType=type,
