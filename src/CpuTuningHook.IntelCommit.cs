@@ -8,13 +8,13 @@ using System.ServiceProcess;
 
 internal static partial class CpuTuningHook
 {
-  private static object IntelCommit(object lib, System.Collections.IList proposals, System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>> changes, System.Collections.Generic.List<object> before, System.Collections.Generic.Dictionary<uint, decimal> prior, System.Func<System.Collections.Generic.List<object>> read, System.Func<System.Collections.Generic.List<object>, object> snapshotOf, System.Func<uint, decimal, object> replacedEntry, System.Type proposalType, string failCode, string subject)
+  private static object IntelCommit(object lib, System.Collections.IList proposals, List<Dictionary<string, object>> changes, List<object> before, Dictionary<uint, decimal> prior, Func<List<object>> read, Func<List<object>, object> snapshotOf, Func<uint, decimal, object> replacedEntry, Type proposalType, string failCode, string subject)
   {
     bool reboot = false;
     AuthorizeWrite(before);
     string actionCode = null, failure = null;
     bool changed = IntelTune(lib, proposals, out reboot, out actionCode, out failure);
-    System.Collections.Generic.List<object> after = null;
+    List<object> after = null;
     try
     {
       after = read();
@@ -26,14 +26,14 @@ internal static partial class CpuTuningHook
         failure = readError.GetType().Name;
       }
     }
-    System.Collections.Generic.List<object> unconfirmed = after == null ? null : IntelUnconfirmed(changes, after);
-    System.Collections.Generic.HashSet<string> confirmedIds = new System.Collections.Generic.HashSet<string>(changes.Select(x => (string)x["id"]));
-    System.Collections.Generic.List<object> target = new System.Collections.Generic.List<object>(before);
+    List<object> unconfirmed = after == null ? null : IntelUnconfirmed(changes, after);
+    HashSet<string> confirmedIds = new HashSet<string>(changes.Select(x => (string)x["id"]));
+    List<object> target = new List<object>(before);
     if(after != null && unconfirmed.Count == 0 && !reboot)
     {
       if(changed || actionCode == "DidNotAttempt")
       {
-        System.Collections.Generic.List<object> restored = new System.Collections.Generic.List<object>();
+        List<object> restored = new List<object>();
         foreach(dynamic now in after)
         {
           uint id = (uint)now.Id;
@@ -56,7 +56,7 @@ internal static partial class CpuTuningHook
     object restoredState = null;
     try
     {
-      System.Collections.Generic.List<object> baseline = after ?? read();
+      List<object> baseline = after ?? read();
       System.Collections.IList repair = (System.Collections.IList)Activator.CreateInstance(proposals.GetType());
       foreach(dynamic current in baseline)
       {
@@ -77,7 +77,7 @@ internal static partial class CpuTuningHook
       {
         IntelTune(lib, repair, out repairReboot, out repairCode, out repairFailure);
       }
-      System.Collections.Generic.List<object> restored = repairChanged ? read() : baseline;
+      List<object> restored = repairChanged ? read() : baseline;
       verified = !repairReboot && prior.All(was => restored.Any(c => (uint)((dynamic)c).Id == was.Key && (decimal)((dynamic)c).ActiveValue == was.Value));
       restoredState = snapshotOf(restored);
     }
@@ -97,7 +97,7 @@ internal static partial class CpuTuningHook
     }
     return new { ok = false, applied = false, code = failCode, message = IntelTuneMessage(subject, reboot, repairChanged, actionCode, message), rollbackVerified = verified, target = target, restoredState = restoredState, details = new { actionCode = actionCode, hardwareChanged = changed, needsReboot = reboot, failure = failure, unconfirmed = unconfirmed } };
   }
-  private static object IntelProposal(System.Type proposalType, uint id, decimal value)
+  private static object IntelProposal(Type proposalType, uint id, decimal value)
   {
     object proposal = Activator.CreateInstance(proposalType);
     proposalType.GetProperty("Id").SetValue(proposal, id, null);

@@ -18,7 +18,7 @@ static partial class CpuTuningHook
         List<Object> result = new List<Object>();
         object ctls = ((dynamic)lib).TuningLib;
         Type itf = ctls.GetType().GetInterfaces().Single(x => x.Name == "ITuningLibrary");
-        foreach (Object c in (IEnumerable)itf.GetMethod("GetAvailableControls").Invoke(ctls, null)) result.Add((dynamic)c);
+        foreach (Object c in (IEnumerable)itf.GetMethod("GetAvailableControls").Invoke(ctls, null)) result.Add(c);
         return result;
     }
 
@@ -41,7 +41,7 @@ static partial class CpuTuningHook
         ((dynamic)lib).TuningLib.RefreshActiveValuesFromHardwareAccess(false);
         List<Object> result = new List<Object>();
         foreach (Object c in IntelAllControls(lib))
-            if (IntelWritable(c)) result.Add((dynamic)c);
+            if (IntelWritable(c)) result.Add(c);
         return result;
     }
 
@@ -53,9 +53,7 @@ static partial class CpuTuningHook
     // followed by its unit, if any.
     static string IntelAmount(decimal value, string unit)
     {
-        string special = null;
-        if (value == 4294967294m) special = "Unlimited"; else if (value == 4294967293m) special = "Disabled";
-        if (special != null) return special;
+        if (value == 4294967294m) return "Unlimited"; else if (value == 4294967293m) return "Disabled";
         if (unit == "x") return IntelNumber(value) + "x"; else if (!String.IsNullOrEmpty(unit)) return IntelNumber(value) + " " + unit; else return IntelNumber(value);
     }
 
