@@ -10,7 +10,6 @@ using System.Globalization;
 
 static partial class CpuTuningHook
 {
-    // ---- Intel: every tuning control of the present CPU -------------------
     // Every control the tuning library offers, read through its
     // ITuningLibrary interface.
     static List<Object> IntelAllControls(Object lib)
